@@ -19,11 +19,12 @@ namespace GALREVAN.Framework.ApiUtils {
             string authorization = request.Headers.Authorization;
             if (authorization == null || !authorization.StartsWith(BearerPrefix, StringComparison.OrdinalIgnoreCase)) return Task.FromResult<RequestUser>(null);
             JwtSecurityToken token = new JwtSecurityTokenHandler().ReadJwtToken(authorization.Substring(BearerPrefix.Length).Trim());
-            Guid.TryParse(token.Claims.FirstOrDefault(claim => claim.Type == "userId")?.Value, out Guid userId);
-            Guid.TryParse(token.Claims.FirstOrDefault(claim => claim.Type == "applicationId")?.Value, out Guid applicationId);
+            string Claim(string type) => token.Claims.FirstOrDefault(claim => claim.Type == type)?.Value;
+            Guid.TryParse(Claim("userId"), out Guid userId);
+            Guid.TryParse(Claim("applicationId"), out Guid applicationId);
             return Task.FromResult(new RequestUser {
                 UserId = userId,
-                UserName = token.Claims.FirstOrDefault(claim => claim.Type == "username")?.Value,
+                UserName = Claim("username"),
                 ApplicationId = applicationId
             });
         }
