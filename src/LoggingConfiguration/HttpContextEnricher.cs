@@ -64,8 +64,8 @@ namespace GALREVAN.Framework.LoggingConfiguration {
                     // couldnt get the token info, ignore
                 }
             }            
-            if (headers != null && headers.ContainsKey("X-ApplicationId")) applicationId = (string)headers["X-ApplicationId"];
-            if (request.Query.Count > 0 && request.Query.ContainsKey("applicationId")) applicationId = (string)request.Query["applicationId"];        
+            if (headers != null && headers.ContainsKey("X-ApplicationId")) applicationId = headers["X-ApplicationId"];
+            if (request.Query.Count > 0 && request.Query.ContainsKey("applicationId")) applicationId = request.Query["applicationId"];        
             LogEventProperty applicationIdProperty = new LogEventProperty("applicationId", new ScalarValue(applicationId));
             logEvent.AddPropertyIfAbsent(applicationIdProperty);
             #endregion
